@@ -6,13 +6,6 @@ using System.Windows.Forms;
 
 namespace Subassembly
 {
-	enum SACRuntimeFilesStatus
-	{
-		Available,
-		NotFound,
-		OutDated
-	}
-
 	public class Curb_with_rounding_and_paving_gutter
 	{
 		// The runtime assembly provides implementation details remoated from this code

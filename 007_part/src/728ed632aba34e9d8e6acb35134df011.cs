@@ -161,9 +161,4 @@ namespace Subassembly
 			}
 		}
 	}
-	internal enum SACRuntimeFilesStatus {
-		Available,
-		NotFound,
-		OutDated
-	}
 }

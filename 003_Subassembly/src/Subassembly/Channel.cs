@@ -181,11 +181,4 @@ namespace Subassembly
 
 		#endregion variables
 	}
-
-	internal enum SACRuntimeFilesStatus
-	{
-		Available,
-		NotFound,
-		OutDated,
-	}
 }

@@ -147,10 +147,4 @@ namespace Subassembly
       }
     }
   }
-  enum SACRuntimeFilesStatus
-  {
-    Available,
-    NotFound,
-    OutDated
-  }
 }

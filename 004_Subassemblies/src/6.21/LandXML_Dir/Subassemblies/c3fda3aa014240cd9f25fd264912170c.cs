@@ -121,9 +121,4 @@ namespace Subassembly {
             }
         }
     }
-    internal enum SACRuntimeFilesStatus {
-        Available = 0,
-        NotFound = 1,
-        OutDated = 2,
-    }
 }

@@ -130,6 +130,9 @@ namespace Subassembly.Tests
 			File.SetLastWriteTime(template, new DateTime(2022, 1, 1));
 			AssertReachesRuntime(className, Run(className));
 			Assert.True(File.GetLastWriteTime(proxy) > new DateTime(2022, 1, 1));
+
+			File.Delete(template);
+			AssertReachesRuntime(className, Run(className));
 		}
 	}
 }

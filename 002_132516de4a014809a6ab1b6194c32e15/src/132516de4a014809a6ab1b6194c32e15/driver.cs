@@ -29,7 +29,7 @@ namespace Subassembly
 				generateProxyDll = true;
 			else
 			{
-				///Returns if the template file doesn't exist;
+				///Keeps the existing proxy if the template file doesn't exist;
 				if(File.Exists(templateFilePath))
 				{
 					DateTime proxyDllModified = File.GetLastWriteTime(proxyDllPath);
@@ -37,8 +37,6 @@ namespace Subassembly
 					if(proxyDllModified < templateFileModified)
 						generateProxyDll = true;
 				}
-				else
-					return;
 			}
 			
 			if(generateProxyDll)

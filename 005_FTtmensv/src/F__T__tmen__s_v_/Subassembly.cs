@@ -74,11 +74,6 @@ namespace Subassembly
                         CompileCodes(codes, referencedAssemblyPaths, proxyDll);
                     }
                 }
-                else
-                {
-					//without the tpl file the proxy dll is not loaded
-					return;
-                }
             }
 			InitializeMethods(proxyDll);        
         }

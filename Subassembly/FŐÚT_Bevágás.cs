@@ -43,16 +43,15 @@ namespace Subassembly
 			{
 				///Creates the source codes of the temporary assembly;
 				string templateCodes = File.ReadAllText(templateFilePath);
-				string sourceCodes;
-				sourceCodes = templateCodes.Replace("%SubassemblyClassName_Proxy%", "FŐÚT_Bevágás");
+				string sourceCodes = templateCodes.Replace("%SubassemblyClassName_Proxy%", "FŐÚT_Bevágás");
 				sourceCodes = sourceCodes.Replace("%XamlFileName_Proxy%", "132516de4a014809a6ab1b6194c32e15");
 				sourceCodes = sourceCodes.Replace("%Version_Proxy%", "13.0.1361.0");
 
 				///Extra assemblies that should be referenced;
 				string winformSystemAssembly = @"System.Windows.Forms.dll";
-				string aecBaseMgdAssembly = @"Microsoft.CSharp.dll";
-				string aecPropDatamgdAssembly = @"System.dll";
-				string[] assembliesReferenced = new string[] { winformSystemAssembly, aecBaseMgdAssembly, aecPropDatamgdAssembly };
+				string cSharpAssembly = @"Microsoft.CSharp.dll";
+				string systemAssembly = @"System.dll";
+				string[] assembliesReferenced = new string[] { winformSystemAssembly, cSharpAssembly, systemAssembly };
 
 				if(File.Exists(proxyDllPath))
 					File.Delete(proxyDllPath);

@@ -20,8 +20,8 @@ namespace Subassembly
 			_corridorState = null;
 			_recordErrorMethod = null;
 
-			string subassemblyPath = Path.GetDirectoryName(Application.ExecutablePath);
-			string runtimePath = Path.Combine(subassemblyPath, "Subassembly.CivilRuntime.dll");
+			string civilPath = Path.GetDirectoryName(Application.ExecutablePath);
+			string runtimePath = Path.Combine(civilPath, "Subassembly.CivilRuntime.dll");
 
 			if (File.Exists(runtimePath) == true)
 			{
@@ -84,9 +84,9 @@ namespace Subassembly
 
 			if (File.Exists(aeccPath) == true)
 			{
-				Assembly runtimeAssembly = Assembly.LoadFrom(aeccPath);
+				Assembly aeccAssembly = Assembly.LoadFrom(aeccPath);
 
-				Type civilApplicationType = runtimeAssembly.GetType("Autodesk.Civil.ApplicationServices.CivilApplication");
+				Type civilApplicationType = aeccAssembly.GetType("Autodesk.Civil.ApplicationServices.CivilApplication");
 				object document = civilApplicationType.InvokeMember("ActiveDocument", 
 					BindingFlags.Public | BindingFlags.Static | BindingFlags.DeclaredOnly | BindingFlags.GetProperty, 
 					null, null, null);
@@ -97,13 +97,13 @@ namespace Subassembly
 
 				_recordErrorMethod = _corridorState.GetType().GetMethod("RecordError");
 
-				var errType = runtimeAssembly.GetType("Autodesk.Civil.Runtime.CorridorError");
-				var typedError = errType.GetField("None");
-				_corridorError_None = (int)typedError.GetValue(errType);
+				var errType = aeccAssembly.GetType("Autodesk.Civil.Runtime.CorridorError");
+				var noneField = errType.GetField("None");
+				_corridorError_None = (int)noneField.GetValue(errType);
 
-				var errLevelType = runtimeAssembly.GetType("Autodesk.Civil.Runtime.CorridorErrorLevel");
-				var typedErrorLevel = errLevelType.GetField("Severe");
-				_corridorErrorLevel_Severe = (int)typedErrorLevel.GetValue(errLevelType);
+				var errLevelType = aeccAssembly.GetType("Autodesk.Civil.Runtime.CorridorErrorLevel");
+				var severeField = errLevelType.GetField("Severe");
+				_corridorErrorLevel_Severe = (int)severeField.GetValue(errLevelType);
 			}
 			else
 			{

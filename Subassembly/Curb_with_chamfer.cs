@@ -38,9 +38,9 @@ namespace Subassembly {
             }
         }
         private static string GetXamlFile() {
-            string _assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-            string _filepath = Path.Combine(_assemblyDirectory, "c3fda3aa014240cd9f25fd264912170c.xaml");
-            return _filepath;
+            string assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+            string filepath = Path.Combine(assemblyDirectory, "c3fda3aa014240cd9f25fd264912170c.xaml");
+            return filepath;
         }
         private static void ReportError() {
             string message = null;

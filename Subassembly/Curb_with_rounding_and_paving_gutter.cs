@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Reflection;
-using System.Windows;
 using System.Windows.Forms;
 
 namespace Subassembly
@@ -26,8 +25,8 @@ namespace Subassembly
 		static Curb_with_rounding_and_paving_gutter()
 		{
 			// Try to load SAC runtime assembly
-			String thisAssemblyFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-			String runtimeAssembly = Path.Combine(thisAssemblyFolder, "Subassembly.CivilRuntime.dll");
+			String applicationFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+			String runtimeAssembly = Path.Combine(applicationFolder, "Subassembly.CivilRuntime.dll");
 			if (File.Exists(runtimeAssembly))
 			{
 				Assembly assembly = Assembly.LoadFrom(runtimeAssembly);
@@ -42,8 +41,8 @@ namespace Subassembly
 					_GetOutputParametersMethod = proxyType.GetMethod("GetOutputParameters");
 
 					// XAML content is stored on disk
-					String xamlContent = GetXamlFile();
-					_subassemblyProxy = Activator.CreateInstance(proxyType, xamlContent);
+					String xamlFile = GetXamlFile();
+					_subassemblyProxy = Activator.CreateInstance(proxyType, xamlFile);
 					_SACRuntimeFilesStatus = SACRuntimeFilesStatus.Available;
 				}
 				else
@@ -60,8 +59,8 @@ namespace Subassembly
 		// Get the XAML file
 		private static String GetXamlFile()
 		{
-			string subassemblyfile = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			return Path.Combine(subassemblyfile, "29fb0d84fc574479b05b58a393cd9304.xaml");
+			string subassemblyFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+			return Path.Combine(subassemblyFolder, "29fb0d84fc574479b05b58a393cd9304.xaml");
 		}
 
 		/// <summary>
@@ -91,8 +90,8 @@ namespace Subassembly
 		/// </summary>
 		static private void InitializeCorridorState()
 		{
-			String thisAssemblyFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
-			String aeccDbMgdAssembly = Path.Combine(thisAssemblyFolder, "AeccDbMgd.dll");
+			String applicationFolder = Path.GetDirectoryName(System.Windows.Forms.Application.ExecutablePath);
+			String aeccDbMgdAssembly = Path.Combine(applicationFolder, "AeccDbMgd.dll");
 			if (File.Exists(aeccDbMgdAssembly))
 			{
 				// Load corridor state.

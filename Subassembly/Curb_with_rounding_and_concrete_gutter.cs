@@ -57,8 +57,8 @@ namespace Subassembly
 			}
 		}
 		private static string GetXamlFile() {
-			string dllPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
-			string xamlFilePath = Path.Combine(dllPath, "728ed632aba34e9d8e6acb35134df011.xaml");
+			string dllFolder = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
+			string xamlFilePath = Path.Combine(dllFolder, "728ed632aba34e9d8e6acb35134df011.xaml");
 			return xamlFilePath;
 		}
 		private static void ReportError() {
@@ -69,9 +69,7 @@ namespace Subassembly
 				message =
 				 string.Format(
 				 "{0} was created with Subassembly Composer, please visit Autodesk website (http://usa.autodesk.com/adsk/servlet/ps/dl/index?siteID=123112&id=2334440&linkID=9240698) to download the enabler extension.", "Curb_with_rounding_and_concrete_gutter");
-				MethodInfo recordErrorMethod = _recordErrorMethod;
-				object corridorState = _corridorState;
-				recordErrorMethod.Invoke(corridorState, 
+				_recordErrorMethod.Invoke(_corridorState, 
 				 new object[]
 				{
 					_corridorError_None,
@@ -85,9 +83,7 @@ namespace Subassembly
 				message =
 				 string.Format(
 				 "{0} was created with newer Subassembly Composer, please visit Autodesk website (http://usa.autodesk.com/adsk/servlet/ps/dl/index?siteID=123112&id=2334440&linkID=9240698) to download the latest enabler extension.", "Curb_with_rounding_and_concrete_gutter");
-				MethodInfo recordErrorMethod = _recordErrorMethod;
-				object corridorState = _corridorState;
-				recordErrorMethod.Invoke(corridorState, 
+				_recordErrorMethod.Invoke(_corridorState, 
 				 new object[]
 				{
 					_corridorError_None,
@@ -110,10 +106,10 @@ namespace Subassembly
 				_recordErrorMethod = _corridorState.GetType().GetMethod("RecordError");
 				Type corridorErrorType = aecDll.GetType("Autodesk.Civil.Runtime.CorridorError");
 				FieldInfo corridorErrorEnum_None = corridorErrorType.GetField("None");
-				_corridorError_None = (System.Int32) corridorErrorEnum_None.GetValue(corridorErrorType);
+				_corridorError_None = (int)corridorErrorEnum_None.GetValue(corridorErrorType);
 				Type corridorErrorLevelType = aecDll.GetType("Autodesk.Civil.Runtime.CorridorErrorLevel");
 				FieldInfo corridorErrorLevelEnum_Severe = corridorErrorLevelType.GetField("Severe");
-				_corridorErrorLevel_Severe = (System.Int32) corridorErrorLevelEnum_Severe.GetValue(corridorErrorLevelType);
+				_corridorErrorLevel_Severe = (int)corridorErrorLevelEnum_Severe.GetValue(corridorErrorLevelType);
 			}
 			else
 			{
